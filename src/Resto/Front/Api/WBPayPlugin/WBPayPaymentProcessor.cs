@@ -131,7 +131,7 @@ namespace Resto.Front.Api.WBPayPlugin
                 while (sw.Elapsed < TimeSpan.FromMinutes(2))
                 {
                         var state_response = PaymentApi.GetState(register_response.data.order_id, out error);
-                    CheckError(do_response, error);
+                    CheckError(state_response, error);
                     if (state_response.data.status == "succeeded")
                     {
                         PluginContext.Log.Info("Success");
@@ -229,7 +229,7 @@ namespace Resto.Front.Api.WBPayPlugin
                 while (sw.Elapsed < TimeSpan.FromMinutes(2))
                 {
                     var state_response = PaymentApi.GetRefundState(rollbackData, register_response.data.refund_id, out error);
-                    CheckError(do_response, error);
+                    CheckError(state_response, error);
                     if (state_response.data.status == "succeeded")
                     {
                         PluginContext.Log.Info("Success");
