@@ -77,8 +77,12 @@ namespace Resto.Front.Api.Host
         public bool Deleted { get; set; }
     }
 
-    public class ProductItem : ModifierItem, IOrderProductItem
+    public class ProductItem : IOrderProductItem
     {
+        public IProduct Product { get; set; }
+        public decimal Price { get; set; }
+        public decimal Amount { get; set; }
+        public bool Deleted { get; set; }
         public IReadOnlyList<IOrderModifierItem> AssignedModifiers { get; set; } = new IOrderModifierItem[0];
     }
 
