@@ -103,6 +103,7 @@ namespace Resto.Front.Api.WBPayPlugin
                 if (resp != null)
                 {
                     var text = new StreamReader(resp).ReadToEnd();
+                    ex.Response.Close();
                     PluginContext.Log.Error(text);
 
                     if (text.StartsWith("{"))
@@ -166,6 +167,7 @@ namespace Resto.Front.Api.WBPayPlugin
                 if (resp != null)
                 {
                     var text = new StreamReader(resp).ReadToEnd();
+                    ex.Response.Close();
                     PluginContext.Log.Error(text);
 
                     // A JSON error body carries error_code, so it is returned without an error and
