@@ -35,13 +35,13 @@ namespace Resto.Front.Api.WBPayPlugin
 
             return JsonConvert.DeserializeObject<DoResponse>(response);
         }
-        internal static StaterResponse GetState(string order_id, out string error)
+        internal static StateResponse GetState(string order_id, out string error)
         {
             var response = Get($"/orders/{order_id}/status", out error, order_id);
             if (!string.IsNullOrEmpty(error))
                 return null;
 
-            return JsonConvert.DeserializeObject<StaterResponse>(response);
+            return JsonConvert.DeserializeObject<StateResponse>(response);
         }
         public static RegisterRefundResponse RegisterRefund(RegisterRefundRequest request, out string error)
         {
@@ -60,13 +60,13 @@ namespace Resto.Front.Api.WBPayPlugin
 
             return JsonConvert.DeserializeObject<DoResponse>(response);
         }
-        internal static StaterResponse GetRefundState(string order_id, string refund_id, out string error)
+        internal static StateResponse GetRefundState(string order_id, string refund_id, out string error)
         {
             var response = Get($"/refunds/{refund_id}/status", out error, order_id);
             if (!string.IsNullOrEmpty(error))
                 return null;
 
-            return JsonConvert.DeserializeObject<StaterResponse>(response);
+            return JsonConvert.DeserializeObject<StateResponse>(response);
         }
         /// <summary>
         /// Error handling mirrors Send. A JSON error body is returned as a normal result so

@@ -53,7 +53,7 @@ namespace Resto.Front.Api.WBPayPlugin
     {
     }
 
-    public class StaterResponse : BaseResponse
+    public class StateResponse : BaseResponse
     {
         public ResponseData data { get; set; }
 

@@ -171,12 +171,12 @@ namespace Resto.Front.Api.WBPayPlugin
         /// A transport error takes precedence. Otherwise the body must carry error_code "ERR_NONE",
         /// and its error_description becomes the cashier-facing message.
         /// </summary>
-        private static void CheckError(BaseResponse register_response, string error)
+        private static void CheckError(BaseResponse response, string error)
         {
             if (!string.IsNullOrEmpty(error))
                 throw new PaymentActionFailedException(error, false);
-            if (register_response.error_code != "ERR_NONE")
-                throw new PaymentActionFailedException(register_response.error_description, false);
+            if (response.error_code != "ERR_NONE")
+                throw new PaymentActionFailedException(response.error_description, false);
         }
 
         public void PaySilently(decimal sum, IOrder order, IPaymentItem paymentItem, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, IReceiptPrinter printer, IPaymentDataContext context)
