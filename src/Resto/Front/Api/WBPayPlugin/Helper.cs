@@ -18,8 +18,8 @@ namespace Resto.Front.Api.WBPayPlugin
 
             // Modifier products and deleted items are skipped here. Paid modifiers are added under
             // their parent below.
-            foreach (var orderItemProduct in order.Items.Where(a => a is IOrderProductItem).Select(a => a as IOrderProductItem)
-                            .Where(orderItemProduct => orderItemProduct.Product.Type != ProductType.MODIFIER && !orderItemProduct.Deleted)) // лучше приводить к типам через LINQ,
+            foreach (var orderItemProduct in order.Items.OfType<IOrderProductItem>()
+                            .Where(orderItemProduct => orderItemProduct.Product.Type != ProductType.MODIFIER && !orderItemProduct.Deleted))
             {
                 Position position = null;
                 // A fractional amount can't be a whole count, so the line total is sent as one
@@ -57,7 +57,7 @@ namespace Resto.Front.Api.WBPayPlugin
 
             // Each present component is listed at the compound item's amount, followed by its own
             // paid modifiers. Common modifiers follow both components.
-            foreach (var orderItemProduct in order.Items.Where(a => a is IOrderCompoundItem).Select(a => a as IOrderCompoundItem)
+            foreach (var orderItemProduct in order.Items.OfType<IOrderCompoundItem>()
                 .Where(orderItemProduct => !orderItemProduct.Deleted))
             {
                 var component = orderItemProduct.PrimaryComponent;

@@ -151,7 +151,7 @@ namespace Resto.Front.Api.WBPayPlugin
                 var uri = Properties.Settings.Default.server.TrimEnd('/') + "/" + path.TrimStart('/');
                 PluginContext.Log.Info(uri + "\r\n" + request_string);
                 // Logs every header, with the Authorization value masked.
-                PluginContext.Log.Info(wc.Headers.AllKeys.ToList().Select(x => x + ":" + (string.Equals(x, "Authorization", StringComparison.OrdinalIgnoreCase) ? "***" : wc.Headers[x].ToString())).Aggregate((a, b) => a + "\r\n" + b));
+                PluginContext.Log.Info(wc.Headers.AllKeys.Select(x => x + ":" + (string.Equals(x, "Authorization", StringComparison.OrdinalIgnoreCase) ? "***" : wc.Headers[x])).Aggregate((a, b) => a + "\r\n" + b));
                 var result = wc.UploadString(uri, request_string);
 
                 error = null;
@@ -210,8 +210,7 @@ namespace Resto.Front.Api.WBPayPlugin
         private static string Sign(string request_string)
         {
             var pem = File.ReadAllText(Properties.Settings.Default.certificate_path);
-            var data = request_string;
-            var messageBytes = Encoding.UTF8.GetBytes(data);
+            var messageBytes = Encoding.UTF8.GetBytes(request_string);
 
 
             try
